@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Text.Json.Serialization;
+
+namespace SF3Patcher
+{
+    [Serializable]
+    public class IPBin : ISerializable
+    {
+        public string CompatibleAreaSymbols;
+
+        public string CompatiblePeripherals;
+        /// <summary>
+        /// Each region text is 28 ASCII characters, written as-is after its 4-byte marker at 0xE00.
+        /// </summary>
+        public Dictionary<string, string> securityCodes = new()
+        {
+            {"J", "For JAPAN.                  "},
+            {"T", "For TAIWAN and PHILIPINES.  "},
+            {"U", "For USA and CANADA.         "},
+            {"B", "For BRAZIL.                 "},
+            {"A", "For ASIA PAL area.          "},
+            {"K", "For KOREA.                  "},
+            {"E", "For EUROPE.                 "},
+            {"L", "For LATIN AMERICA.          "},
+        };
+
+        public string DeviceInformation;
+        public string GameTitle;
+        public string HardwareTitle;
+        public string IPSize;
+        public string MakerID;
+        public string ProductNumber;
+        public byte[] rawData;
+        public string ReadAddress;
+        public string ReadSize;
+        public string ReleaseDate;
+        public string StackM;
+        public string StackS;
+        public string Version;
+        public IPBin()
+        {
+        }
+
+        public IPBin(byte[] data)
+        {
+            rawData = data;
+            Init();
+        }
+
+        public IPBin(SerializationInfo info, StreamingContext context)
+        {
+            // Only rawData is stored; every other field is re-parsed from it when deserialized.
+            rawData = (byte[])info.GetValue("rawData", typeof(byte[]));
+            Init();
+        }
+
+        public void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("rawData", rawData);
+        }
+
+        public byte[] ToArray()
+        {
+            // The raw header is written first so bytes outside the rewritten fields keep their
+            // original values.
+            using (var ms = new MemoryStream())
+            {
+                using (var writer = new BinaryWriter(ms))
+                {
+                    writer.Write(rawData);
+                    writer.Seek(0, SeekOrigin.Begin); //start of stream
+                    var info = new List<byte>(16);
+
+                    // Each field is cut and padded to a fixed width so that the offsets match the
+                    // ones read in Init. Non-ASCII text encodes to more bytes in UTF-8 and would
+                    // shift later fields.
+                    info.AddRange(Encoding.UTF8.GetBytes(HardwareTitle.Substring(0,Math.Min(HardwareTitle.Length,16)).PadRight(16, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(16);
+                    info.AddRange(Encoding.UTF8.GetBytes(MakerID.Substring(0, Math.Min(MakerID.Length, 16)).PadRight(16, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(10);
+                    info.AddRange(Encoding.UTF8.GetBytes(ProductNumber.Substring(0, Math.Min(ProductNumber.Length, 10)).PadRight(10, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(6);
+                    info.AddRange(Encoding.UTF8.GetBytes(Version.Substring(0, Math.Min(Version.Length, 6)).PadRight(6, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(8);
+                    info.AddRange(Encoding.UTF8.GetBytes(ReleaseDate.Substring(0, Math.Min(ReleaseDate.Length, 8)).PadRight(8, ' ')));
+                    writer.Write(info.ToArray());
+                    
+                    
+                    info = new List<byte>(8);
+                    info.AddRange(Encoding.UTF8.GetBytes(DeviceInformation.Substring(0, Math.Min(DeviceInformation.Length, 8)).PadRight(8, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(10);
+                    info.AddRange(Encoding.UTF8.GetBytes(CompatibleAreaSymbols.Substring(0, Math.Min(CompatibleAreaSymbols.Length, 10)).PadRight(10, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(6);
+                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(6, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(16);
+                    info.AddRange(Encoding.UTF8.GetBytes(CompatiblePeripherals.Substring(0, Math.Min(CompatiblePeripherals.Length, 16)).PadRight(16, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(112);
+                    info.AddRange(Encoding.UTF8.GetBytes(GameTitle.Substring(0, Math.Min(GameTitle.Length, 112)).PadRight(112, ' ')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(16);
+                    // Reserved areas are written as zeros or spaces, matching the skipped reads in
+                    // Init.
+                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(16, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    // Numeric-style fields are padded with NUL rather than spaces.
+                    info.AddRange(Encoding.UTF8.GetBytes(IPSize.Substring(0, Math.Min(IPSize.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes(StackM.Substring(0, Math.Min(StackM.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes(StackS.Substring(0, Math.Min(StackS.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes(ReadAddress.Substring(0, Math.Min(ReadAddress.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes(ReadSize.Substring(0, Math.Min(ReadSize.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    info = new List<byte>(4);
+                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
+                    writer.Write(info.ToArray());
+                    writer.Seek(0xE00, SeekOrigin.Begin);
+                    // Each letter found in the area symbols adds one region entry, in dictionary
+                    // order, not the order of the symbols.
+                    var approp = securityCodes.Where(k => CompatibleAreaSymbols.Contains(k.Key));
+                    foreach (var f in approp)
+                    {
+                        // Writes little-endian 32-bit values taken as raw header words.
+                        writer.Write(150998688);
+                        writer.Write(f.Value.Select(ch => (byte)ch).ToArray());
+                    }
+                    writer.Write(725615056);
+                    writer.Write(150997248);
+                    writer.Write(4194310);
+                    // GetBuffer can return more bytes than were written, so the array length may
+                    // be longer than the stream's length.
+                    return ms.GetBuffer();
+                }
+            }
+        }
+
+        public void Init()
+        {
+            using (Stream stream = new MemoryStream(rawData))
+            {
+                using (var reader = new BinaryReader(stream))
+                {
+                    // Field order and widths must stay in step with ToArray; Trim drops the
+                    // padding added there.
+                    HardwareTitle = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
+                    MakerID = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
+                    ProductNumber = Encoding.UTF8.GetString(reader.ReadBytes(10)).Trim();
+                    Version = Encoding.UTF8.GetString(reader.ReadBytes(6)).Trim();
+                    ReleaseDate = Encoding.UTF8.GetString(reader.ReadBytes(8)).Trim();
+                    DeviceInformation = Encoding.UTF8.GetString(reader.ReadBytes(8)).Trim();
+                    CompatibleAreaSymbols = Encoding.UTF8.GetString(reader.ReadBytes(10)).Trim();
+                    reader.ReadBytes(6);
+                    CompatiblePeripherals = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
+                    GameTitle = Encoding.UTF8.GetString(reader.ReadBytes(112)).Trim();
+                    reader.ReadBytes(16);
+                    IPSize = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    reader.ReadBytes(4);
+                    StackM = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    StackS = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    ReadAddress = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    ReadSize = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    reader.ReadBytes(4);
+                    reader.ReadBytes(4);
+                }
+            }
+        }
+    }
+}

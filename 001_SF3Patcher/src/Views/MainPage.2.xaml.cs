@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+using Xamarin.Forms;
+using Path = System.IO.Path;
+using Platform = Xamarin.Essentials.Platform;
+using Resource = SF3Patcher.Properties.Resources;
+using Microsoft.CSharp.RuntimeBinder;
+using Newtonsoft.Json;
+
+namespace SF3Patcher.Views
+{
+    [DesignTimeVisible(false)]
+    public partial class MainPage : ContentPage
+    {
+
+        /// <summary>
+        /// Builds the patch list for one disc version: drive.PatchFilename and
+        /// drive.ContentFilename name the per-version subfolders a patch must hold files in.
+        /// Returns only the entries still enabled after the user's optional customization.
+        /// </summary>
+        private List<ListBoxModel> PreparePatches((DriveInfo Drive, string PatchFilename, string ContentFilename) drive)
+        {
+            string patchesDir = Path.Combine(Directory.GetCurrentDirectory(), "Patches");
+            // The Patches folder must exist, since GetDirectories throws when it is missing;
+            // Custom Mods is checked first and skipped when absent.
+            string[] patchesFilenames = Directory.GetDirectories(patchesDir);
+            string modsDir = Path.Combine(Directory.GetCurrentDirectory(), "Custom Mods");
+            if (Directory.Exists(modsDir))
+                patchesFilenames = patchesFilenames.Concat(Directory.GetDirectories(modsDir)).ToArray();
+
+            List<ListBoxModel> generalList = new(), bugfixesList = new(), QOLList = new(), modsList = new();
+            foreach (string patchesFilename in patchesFilenames)
+            {
+                string metadataFile = Path.Combine(patchesFilename, "metadata.json");
+                bool patchHasPatchFilename = Directory.Exists(Path.Combine(patchesFilename, drive.PatchFilename));
+                bool patchHasContentFilename = Directory.Exists(Path.Combine(patchesFilename, drive.PatchFilename, drive.ContentFilename));
+                // A patch counts only if its version folder or the content folder inside it holds
+                // at least one file directly; files in deeper subfolders are not counted here.
+                bool hasFile = patchHasPatchFilename && Directory.GetFiles(Path.Combine(patchesFilename, drive.PatchFilename)).Length != 0;
+                bool hasStreamingAssetsFile = patchHasContentFilename && Directory.GetFiles(Path.Combine(patchesFilename, drive.PatchFilename, drive.ContentFilename)).Length != 0;
+                bool hasFilesToPatch = hasFile || hasStreamingAssetsFile;
+                
+                // Folders without metadata.json or without files for this version are skipped
+                // silently, so they never appear in the lists.
+                if (File.Exists(metadataFile) && hasFilesToPatch)// Json file with the metadata is optional. If it doesn't have it then you can't select it or disable it
+                {
+                    try
+                    {
+                        // Any parse failure or missing field (for example a null category) is
+                        // caught below and rethrown with the folder name, which aborts the whole
+                        // scan.
+                        dynamic data = JsonConvert.DeserializeObject(File.ReadAllText(metadataFile));
+                        // Category matching is case-insensitive; an unknown category adds the
+                        // patch to no list.
+                        if (data.category.ToString().ToLower() == "general")
+                            generalList.Add(new()
+                            {
+                                Text = data.text,
+                                Description = data.desc,
+                                Enabled = data.enabled,
+                                Path = patchesFilename,
+                                Priority = data.priority ?? 9999
+                            });
+
+                        if (data.category.ToString().ToLower() == "bugfixes")
+                            bugfixesList.Add(new()
+                            {
+                                Text = data.text,
+                                Description = data.desc,
+                                Enabled = data.enabled,
+                                Path = patchesFilename,
+                                Priority = data.priority ?? 9999
+                            });
+
+                        if (data.category.ToString().ToLower() == "qol")
+                            QOLList.Add(new()
+                            {
+                                Text = data.text,
+                                Description = data.desc,
+                                Enabled = data.enabled,
+                                Path = patchesFilename,
+                                Priority = data.priority ?? 9999
+                            });
+
+                        if (data.category.ToString().ToLower() == "mods")
+                            modsList.Add(new()
+                            {
+                                Text = data.text,
+                                Description = data.desc,
+                                Enabled = data.enabled,
+                                Path = patchesFilename,
+                                Priority = data.priority ?? 9999
+                            });
+                    }
+                    catch (Exception patchCrash)
+                    {
+                        patchCrash.ToString();
+                        throw new Exception("Error with patch file:" + Path.GetFileName(patchesFilename), patchCrash);
+                    }
+                }
+            }
+            // List.Sort is not stable, so patches with equal priority may come out in any order.
+            generalList.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+            bugfixesList.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+            QOLList.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+            modsList.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+
+            // Setup the checklists
+            ListBox.Setup(generalList, bugfixesList, QOLList, modsList, drive.PatchFilename, drive.ContentFilename);
+
+            // check for error patchers
+            if (ListBox.ErrorCheck())
+            {
+                Message("Conflicting entries have been found.\n Please customize the patch to remove the confict.", MessageType.Error);
+                ListBoxMessage();
+            }
+            else if (InputMessage("Would you like to \ncustomize the patch?\n(May contain spoilers.)"))
+            {
+                ListBoxMessage();
+            }
+
+            // Output order is general, bugfixes, QOL, then mods, each by priority, and reads
+            // Enabled after the dialog so user changes take effect.
+            List<ListBoxModel> ret = generalList.Where(m => m.Enabled).Concat(bugfixesList.Where(m => m.Enabled)).Concat(QOLList.Where(m => m.Enabled)).Concat(modsList.Where(m => m.Enabled)).ToList();
+            return ret;
+        }
+    }
+}
