@@ -5,4 +5,12 @@ namespace SF3Patcher
     /// </summary>
     public delegate void CdReadProgressEventHandler(object sender, ReadProgressEventArgs ea);
     public delegate void CdDataReadEventHandler(object sender, DataReadEventArgs ea);
+
+    public class ReadProgressEventArgs : System.EventArgs
+    {
+    }
+
+    public class DataReadEventArgs : System.EventArgs
+    {
+    }
 }

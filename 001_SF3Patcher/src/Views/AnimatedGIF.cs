@@ -9,7 +9,7 @@ namespace SF3Patcher.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     [System.ComponentModel.DesignTimeVisible(false)]
-    public partial class AnimatedGIF : Image
+    public partial class AnimatedGIF : Xamarin.Forms.Image
     {
         List<byte[]> frames = new List<byte[]>();
         public bool Looping { get; set; } = true;

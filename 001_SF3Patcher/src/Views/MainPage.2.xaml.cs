@@ -7,14 +7,11 @@ using System.Text.Json;
 
 using Xamarin.Forms;
 using Path = System.IO.Path;
-using Platform = Xamarin.Essentials.Platform;
-using Resource = SF3Patcher.Properties.Resources;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 
 namespace SF3Patcher.Views
 {
-    [DesignTimeVisible(false)]
     public partial class MainPage : ContentPage
     {
 

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace SF3Patcher.Views
 {
-    [DesignTimeVisible(false)]
     public partial class MainPage : ContentPage
     {
         /// <summary>

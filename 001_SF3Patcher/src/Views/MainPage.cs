@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SF3Patcher.Structure;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

@@ -5,8 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using DiscUtils;
-using SF3Patcher.iOS.CSharp;
-using SF3Patcher.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
@@ -221,6 +219,16 @@ namespace SF3Patcher.Views
 		{
 			Talk(message);
 			MessageBox.Show(message, length);
+		}
+
+		/// <summary>
+		/// Shows the message until a key is pressed; an Error message is drawn in the error colour.
+		/// </summary>
+		public void Message(string message, MessageType type)
+		{
+			MessageBox.Error = type == MessageType.Error;
+			Message(message);
+			MessageBox.Error = false;
 		}
 
 		bool InputMessage(string message)
