@@ -52,6 +52,29 @@ namespace FormsPlatform
         /// </summary>
         public static T OnMainThread<T>(Func<T> function) => Device.InvokeOnMainThreadAsync(function).Result;
 
+        /// <summary>
+        /// Plays a renderer's part on the main thread: marks the view and every view added below it
+        /// as having a platform, which Forms needs before it lays views out, then lays it out.
+        /// </summary>
+        public static void Render(VisualElement view, Rectangle bounds)
+        {
+            OnMainThread(() =>
+            {
+                EnablePlatform(view);
+                view.DescendantAdded += (sender, e) => EnablePlatform(e.Element);
+                view.Layout(bounds);
+                return view;
+            });
+        }
+
+        static void EnablePlatform(Element element)
+        {
+            if (element is VisualElement visual)
+                visual.IsPlatformEnabled = true;
+            foreach (var child in ((IElementController)element).LogicalChildren)
+                EnablePlatform(child);
+        }
+
         public bool IsInvokeRequired => Thread.CurrentThread != mainThread;
         public string RuntimePlatform => "WPF";
         public OSAppTheme RequestedTheme => OSAppTheme.Unspecified;

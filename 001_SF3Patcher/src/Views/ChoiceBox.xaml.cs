@@ -16,6 +16,13 @@ namespace SF3Patcher.Views
         public Rect? AbsolutePointCache = null;
         public Rect? AbsolutePointParentCache = null;
 
+        public ChoiceBox()
+        {
+            InitializeComponent();
+            LoadGraphics();
+            LayoutChanged += OnLayoutChanged;
+        }
+
         public bool Selected => OnBox.Selected;
         public static readonly BindableProperty SourceProperty =
           BindableProperty.Create("Source", typeof(ListBoxModel), typeof(ListBoxModel), null, BindingMode.OneWay, null, OnSourceChanged);

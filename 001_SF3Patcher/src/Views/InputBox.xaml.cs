@@ -16,6 +16,13 @@ namespace SF3Patcher.Views
 
         private uint FadeTime { get { return 150; } }
 
+        public InputBox()
+        {
+            InitializeComponent();
+            LoadGraphics();
+            LayoutChanged += OnLayoutChanged;
+        }
+
         /// <summary>
         /// The setter returns at once. The fade runs later on the main thread.
         /// </summary>

@@ -88,7 +88,7 @@ namespace SF3Patcher.Views {
                     for (int track = 0; track < data.Count; track++) {
                         // Only the first track holds data: raw 2352-byte sectors for .bin,
                         // 2048-byte user data for .iso. All later tracks are audio.
-                        Track t = new(track + 1, track == 0 ? (bin ? DataType.MODE2_2352 : DataType.MODE1_2048) : DataType.AUDIO);
+                        Track t = new(track + 1, track == 0 ? (bin ? DataType.MODE1_2352 : DataType.MODE1_2048) : DataType.AUDIO);
                         if (track == 0) {
                             t.DataFile = new(file.Split('\\').Last(), FileType.BINARY);
                             t.AddIndex(1, 0, 0, 0);

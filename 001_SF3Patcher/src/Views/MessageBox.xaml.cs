@@ -65,6 +65,15 @@ namespace SF3Patcher.Views
         private string _text = null;
 
         /// <summary>
+        /// Text is drawn at scale 2, the default of every OSMethods drawing call.
+        /// </summary>
+        public MessageBox()
+        {
+            InitializeComponent();
+            TextScale = 2;
+        }
+
+        /// <summary>
         /// Each bindable change is routed through the C# setter so the image is redrawn.
         /// </summary>
         private static void OnTextChanged(BindableObject bindable, object oldValue, object newValue)
