@@ -122,7 +122,8 @@ namespace SF3Patcher
 
                 foreach (KeyValuePair<string, string> file in files.Where(f => !names.Contains(f.Key, StringComparer.OrdinalIgnoreCase)))
                 {
-                    builder.AddFile(file.Key, file.Value);
+                    // Named with the version suffix the disc's own files carry.
+                    builder.AddFile(file.Key + ";1", file.Value);
                 }
 
                 builder.Build(image);

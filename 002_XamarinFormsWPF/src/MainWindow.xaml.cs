@@ -67,6 +67,16 @@ namespace Xamarin.Forms.WPF
 
         #region OS Methods
 
+        public bool EnablePassword { get; set; }
+
+        /// <summary>
+        /// This window has no password entry, so there is no password to give.
+        /// </summary>
+        public string GetPassword()
+        {
+            return "";
+        }
+
         /// <summary>
         /// Returns an empty string when the user cancels. Otherwise it returns a path that always
         /// ends in .bin or .iso.

@@ -77,7 +77,7 @@ namespace ConsoleHost
             }
         }
 
-        (int width, int height, byte[] draw) Measure(string characters, double scale)
+        (int width, int height, byte[] data) Measure(string characters, double scale)
         {
             if (characters == null || characters.Length < 2)
                 return (0, 0, null);
@@ -113,7 +113,7 @@ namespace ConsoleHost
 
         public byte[] DecodeBMP(string filename) => File.ReadAllBytes(filename);
 
-        public (int width, int height, byte[] draw) DrawMessageBox(string characters, double scale = 2, Color? color = null)
+        public (int width, int height, byte[] data) DrawMessageBox(string characters, double scale = 2, Color? color = null)
         {
             Print(characters, color);
             var (width, height, _) = Measure(characters, scale);
@@ -126,7 +126,7 @@ namespace ConsoleHost
             return null;
         }
 
-        public (int width, int height, byte[] draw) Draw(string characters, double scale = 2, Color? color = null)
+        public (int width, int height, byte[] data) Draw(string characters, double scale = 2, Color? color = null)
         {
             Print(characters, color);
             return Measure(characters, scale);

@@ -55,7 +55,7 @@ namespace SF3Patcher.Tests
         public void CueSheetText()
         {
             CueSheet cue = new();
-            Track data = new(1, DataType.MODE2_2352) { DataFile = new("game.bin", FileType.BINARY) };
+            Track data = new(1, DataType.MODE1_2352) { DataFile = new("game.bin", FileType.BINARY) };
             data.AddIndex(1, 0, 0, 0);
             Track audio = new(2, DataType.AUDIO);
             audio.AddIndex(0, 2, 11, 25);
@@ -64,7 +64,7 @@ namespace SF3Patcher.Tests
             cue.AddTrack(audio);
             string path = Path.Combine(Temp(), "game.cue");
             cue.SaveCue(path);
-            Assert.Equal(new[] { "FILE \"game.bin\" BINARY", "  TRACK 01 MODE2/2352", "    INDEX 01 00:00:00", "  TRACK 02 AUDIO", "    INDEX 00 02:11:25", "    INDEX 01 02:13:25" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "FILE \"game.bin\" BINARY", "  TRACK 01 MODE1/2352", "    INDEX 01 00:00:00", "  TRACK 02 AUDIO", "    INDEX 00 02:11:25", "    INDEX 01 02:13:25" }, File.ReadAllLines(path));
         }
 
         [Fact]

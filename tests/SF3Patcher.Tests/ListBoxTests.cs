@@ -62,7 +62,7 @@ namespace SF3Patcher.Tests
 
             Assert.True(listBox.ErrorCheck());
             Assert.True(product.Error && version.Error && !other.Error);
-            Assert.Contains(("product", Color.Red), host.Drawn);
+            lock (host.Drawn) Assert.Contains(("product", Color.Red), host.Drawn);
 
             version.Enabled = false;
             Assert.False(listBox.ErrorCheck());
@@ -84,7 +84,7 @@ namespace SF3Patcher.Tests
             host.WaitFor(() => shown.IsCompleted, "the list to close");
             Assert.False(first.Enabled);
             Assert.True(second.Enabled);
-            Assert.Contains(("second text", (Color?)null), host.Drawn);
+            lock (host.Drawn) Assert.Contains(("second text", (Color?)null), host.Drawn);
         }
 
         [Fact]

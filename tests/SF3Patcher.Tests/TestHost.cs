@@ -29,15 +29,11 @@ namespace SF3Patcher.Tests
 
         public void WaitFor(Func<bool> condition, string what)
         {
-            if (!SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(60))) lock (Drawn) Assert(false, what + string.Join("|", Drawn.Select(d => d.text + ":" + d.color)));
+            if (!SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(60)))
+                lock (Drawn) throw new TimeoutException($"Timed out waiting for {what}; drawn: {string.Join(" | ", Drawn.Select(d => d.text))}");
         }
 
         public void WaitForText(string text) => WaitFor(() => Count(t => t == text) > 0, text);
-
-        static void Assert(bool condition, string what)
-        {
-            if (!condition) throw new TimeoutException("Timed out waiting for: " + what);
-        }
 
         public void Press(Action<object, char> onKeyDown, Action<object, char> onKeyUp, int key)
         {
@@ -62,9 +58,9 @@ namespace SF3Patcher.Tests
         public List<byte[]> DecodeGIF(string filename) => new List<byte[]> { new byte[1] };
         public byte[] DecodePNG(string filename) => new byte[1];
         public byte[] DecodeBMP(string filename) => new byte[1];
-        public (int width, int height, byte[] draw) DrawMessageBox(string characters, double scale = 2, Color? color = null) => Record(characters, color);
+        public (int width, int height, byte[] data) DrawMessageBox(string characters, double scale = 2, Color? color = null) => Record(characters, color);
         public byte[] DrawMessageBox(string characters, int width, int height, double scale = 2, Color? color = null) => Record(characters, color).Item3;
-        public (int width, int height, byte[] draw) Draw(string characters, double scale = 2, Color? color = null) => Record(characters, color);
+        public (int width, int height, byte[] data) Draw(string characters, double scale = 2, Color? color = null) => Record(characters, color);
         public byte[] DrawBackgroundBox(int width, int height) => null;
 
         public Task<bool> EnterKeyPressed()

@@ -159,7 +159,8 @@ namespace SF3Patcher.Views
             AnimateYes();
             Text = message;
 
-            while (!result.HasValue) ;
+            // A plain loop on the field may never see it set once the JIT keeps it in a register.
+            System.Threading.SpinWait.SpinUntil(() => result.HasValue);
 
             bool value = result.Value;
 
