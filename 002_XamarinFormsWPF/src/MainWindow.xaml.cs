@@ -210,9 +210,7 @@ namespace Xamarin.Forms.WPF
             KeyPressed = false;
             return Task.Run(() =>
             {
-                while (!KeyPressed)
-                {
-                };
+                SpinWait.SpinUntil(() => KeyPressed);
                 return true;
             });
         }

@@ -54,7 +54,8 @@ namespace FormsPlatform
 
         /// <summary>
         /// Plays a renderer's part on the main thread: marks the view and every view added below it
-        /// as having a platform, which Forms needs before it lays views out, then lays it out.
+        /// as having a platform, which Forms needs before it lays views out, then lays it out. Its
+        /// scroll views answer scroll requests.
         /// </summary>
         public static void Render(VisualElement view, Rectangle bounds)
         {
@@ -71,8 +72,26 @@ namespace FormsPlatform
         {
             if (element is VisualElement visual)
                 visual.IsPlatformEnabled = true;
+            if (element is IScrollViewController scroll)
+            {
+                scroll.ScrollToRequested -= OnScrollToRequested;
+                scroll.ScrollToRequested += OnScrollToRequested;
+            }
             foreach (var child in ((IElementController)element).LogicalChildren)
                 EnablePlatform(child);
+        }
+
+        /// <summary>
+        /// Answers a scroll request as a renderer does: the element's position or the requested
+        /// one, kept within the content.
+        /// </summary>
+        static void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+        {
+            var view = (ScrollView)sender;
+            var controller = (IScrollViewController)view;
+            var point = e.Mode == ScrollToMode.Element ? controller.GetScrollPositionForElement((VisualElement)e.Element, e.Position) : new Point(e.ScrollX, e.ScrollY);
+            controller.SetScrolledPosition(Math.Max(0, Math.Min(point.X, view.ContentSize.Width - view.Width)), Math.Max(0, Math.Min(point.Y, view.ContentSize.Height - view.Height)));
+            controller.SendScrollFinished();
         }
 
         public bool IsInvokeRequired => Thread.CurrentThread != mainThread;
@@ -127,18 +146,23 @@ namespace FormsPlatform
         /// </summary>
         class StandInTicker : Ticker
         {
-            Timer timer;
+            volatile int generation;
 
+            /// <summary>
+            /// Ticks from a thread of its own, as a window's timer does, so a busy thread pool
+            /// can't hold animations back.
+            /// </summary>
             protected override void EnableTimer()
             {
-                timer = new Timer(_ => Device.BeginInvokeOnMainThread(() => SendSignals()), null, 16, 16);
+                int mine = ++generation;
+                new Thread(() =>
+                {
+                    for (Thread.Sleep(16); mine == generation; Thread.Sleep(16))
+                        Device.BeginInvokeOnMainThread(() => SendSignals());
+                }) { IsBackground = true, Name = "Ticker" }.Start();
             }
 
-            protected override void DisableTimer()
-            {
-                timer?.Dispose();
-                timer = null;
-            }
+            protected override void DisableTimer() => generation++;
         }
     }
 }

@@ -88,6 +88,26 @@ namespace SF3Patcher.Tests
         }
 
         [Fact]
+        public void AHeldClickOnASwitchSwitchesItOnce()
+        {
+            var entry = Patch("entry", false, "T-1/A.BIN");
+            Setup(entry);
+            var shown = Show();
+            var choice = entry.ChoiceBoxControl;
+            Rect? cache = null;
+            var bounds = StandInPlatformServices.OnMainThread(() => choice.AbsolutePoint(choice.FindByName<VisualElement>("Choice"), ref cache));
+            float x = (float)bounds.Center.X, y = (float)bounds.Center.Y;
+
+            StandInPlatformServices.OnMainThread(() => { listBox.OnMouseDown(host, x, y); return true; });
+            System.Threading.Thread.Sleep(300);
+            StandInPlatformServices.OnMainThread(() => { listBox.OnMouseUp(host, x, y); return true; });
+            Press(Return);
+
+            host.WaitFor(() => shown.IsCompleted, "the list to close");
+            Assert.True(entry.Enabled);
+        }
+
+        [Fact]
         public void ListStaysOpenWhileAConflictRemains()
         {
             var first = Patch("first", true, "T-1/A.BIN");

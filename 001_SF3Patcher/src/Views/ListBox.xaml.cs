@@ -190,8 +190,7 @@ namespace SF3Patcher.Views
 
         public void OnMouseDown(object sender, float x, float y)
         {
-            foreach (var entry in entries)
-                entry.ChoiceBoxControl.OnMouseDown(sender, x, y);
+            // Pass: the switches act on release only, so a held click switches once.
         }
 
         public void OnMouseUp(object sender, float x, float y)
