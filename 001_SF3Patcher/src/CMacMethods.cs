@@ -18,10 +18,11 @@ namespace SF3Patcher
         [DllImport("libSystem.B.dylib", EntryPoint = "fcntl", SetLastError = true)]
         public static extern bool FileControl(System.IntPtr hFile, uint flags, uint value);
         /// <summary>
-        /// Takes a mode string such as "r" instead of the numeric flags that open takes.
+        /// Takes a mode string such as "r" instead of the numeric flags that open takes, and returns
+        /// a FILE stream pointer, not a descriptor.
         /// </summary>
         [DllImport("libSystem.B.dylib", EntryPoint = "fopen", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern SafeFileHandle CreateFile2(string lpFileName, string access);
+        public static extern System.IntPtr CreateFile2(string lpFileName, string access);
         [DllImport("libSystem.B.dylib", EntryPoint = "open", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern SafeFileHandle CreateFile(string lpFileName, int flags, int mode);
         /// <summary>
@@ -34,7 +35,7 @@ namespace SF3Patcher
         [DllImport("libSystem.B.dylib", EntryPoint = "chown", SetLastError = true)]
         public static extern int CHOwn(string path, int uid, int gid = -1);
         [DllImport("libSystem.B.dylib", EntryPoint = "getpwnam", SetLastError = true)]
-        public static extern int PWNam(string path);
+        public static extern System.IntPtr PWNam(string path);
         [DllImport("libSystem.B.dylib", EntryPoint = "getuid", SetLastError = true)]
         public static extern int UId();
         [DllImport("libSystem.B.dylib", EntryPoint = "getgid", SetLastError = true)]

@@ -371,7 +371,7 @@ namespace SF3Patcher
 
                 foreach (var f in this.Where(w => w.Unicode == 0))
                 {
-                    _ = rename[f.ToString()].Length;
+                    _ = rename[f.ToString()]?.Length;
                 }
             }
         }

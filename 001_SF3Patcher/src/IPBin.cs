@@ -42,6 +42,10 @@ namespace SF3Patcher
         public string StackM;
         public string StackS;
         public string Version;
+        /// <summary>
+        /// The size, stack and address words are binary: one character per byte, kept untrimmed.
+        /// </summary>
+        static readonly Encoding Words = Encoding.GetEncoding(28591);
         public IPBin()
         {
         }
@@ -116,23 +120,24 @@ namespace SF3Patcher
                     info.AddRange(Encoding.UTF8.GetBytes("".PadRight(16, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
-                    // Numeric-style fields are padded with NUL rather than spaces.
-                    info.AddRange(Encoding.UTF8.GetBytes(IPSize.Substring(0, Math.Min(IPSize.Length, 4)).PadRight(4, '\0')));
+                    // Numeric-style fields are padded with NUL rather than spaces, and written
+                    // byte for byte.
+                    info.AddRange(Words.GetBytes(IPSize.Substring(0, Math.Min(IPSize.Length, 4)).PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
                     info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes(StackM.Substring(0, Math.Min(StackM.Length, 4)).PadRight(4, '\0')));
+                    info.AddRange(Words.GetBytes(StackM.Substring(0, Math.Min(StackM.Length, 4)).PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes(StackS.Substring(0, Math.Min(StackS.Length, 4)).PadRight(4, '\0')));
+                    info.AddRange(Words.GetBytes(StackS.Substring(0, Math.Min(StackS.Length, 4)).PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes(ReadAddress.Substring(0, Math.Min(ReadAddress.Length, 4)).PadRight(4, '\0')));
+                    info.AddRange(Words.GetBytes(ReadAddress.Substring(0, Math.Min(ReadAddress.Length, 4)).PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes(ReadSize.Substring(0, Math.Min(ReadSize.Length, 4)).PadRight(4, '\0')));
+                    info.AddRange(Words.GetBytes(ReadSize.Substring(0, Math.Min(ReadSize.Length, 4)).PadRight(4, '\0')));
                     writer.Write(info.ToArray());
                     
                     info = new List<byte>(4);
@@ -168,7 +173,7 @@ namespace SF3Patcher
                 using (var reader = new BinaryReader(stream))
                 {
                     // Field order and widths must stay in step with ToArray; Trim drops the
-                    // padding added there.
+                    // padding added there to the text fields.
                     HardwareTitle = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
                     MakerID = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
                     ProductNumber = Encoding.UTF8.GetString(reader.ReadBytes(10)).Trim();
@@ -180,12 +185,12 @@ namespace SF3Patcher
                     CompatiblePeripherals = Encoding.UTF8.GetString(reader.ReadBytes(16)).Trim();
                     GameTitle = Encoding.UTF8.GetString(reader.ReadBytes(112)).Trim();
                     reader.ReadBytes(16);
-                    IPSize = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    IPSize = Words.GetString(reader.ReadBytes(4));
                     reader.ReadBytes(4);
-                    StackM = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
-                    StackS = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
-                    ReadAddress = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
-                    ReadSize = Encoding.UTF8.GetString(reader.ReadBytes(4)).Trim();
+                    StackM = Words.GetString(reader.ReadBytes(4));
+                    StackS = Words.GetString(reader.ReadBytes(4));
+                    ReadAddress = Words.GetString(reader.ReadBytes(4));
+                    ReadSize = Words.GetString(reader.ReadBytes(4));
                     reader.ReadBytes(4);
                     reader.ReadBytes(4);
                 }

@@ -129,8 +129,11 @@ namespace Xamarin.Forms.WPF
                 MemoryStream ms = new MemoryStream();
                 bmp.MakeTransparent();
                 bmp.Save(ms, ImageFormat.Tiff);
-                bmps.Add(ms.GetBuffer());
+                bmps.Add(ms.ToArray());
+                bmp.Dispose();
+                ms.Dispose();
             }
+            gif.Dispose();
             return bmps;
         }
         public byte[] DecodeBMP(string filename)
@@ -149,12 +152,11 @@ namespace Xamarin.Forms.WPF
         {
             if (characters == null || characters.Length < 2)
                 return (0, 0, null);
-            Image bmp = DrawString(characters, scale, color);
-
+            using (Image bmp = DrawString(characters, scale, color))
             using (var s = new MemoryStream())
             {
                 bmp.Save(s, ImageFormat.Png);
-                return (bmp.Width, bmp.Height, s.GetBuffer());
+                return (bmp.Width, bmp.Height, s.ToArray());
             }
         }
 
@@ -168,10 +170,11 @@ namespace Xamarin.Forms.WPF
             if (bmp == null)
                 return (0, 0, null);
 
+            using (bmp)
             using (var s = new MemoryStream())
             {
                 bmp.Save(s, ImageFormat.Png);
-                return (bmp.Width, bmp.Height, s.GetBuffer());
+                return (bmp.Width, bmp.Height, s.ToArray());
             }
         }
 
@@ -182,22 +185,25 @@ namespace Xamarin.Forms.WPF
         public byte[] DrawMessageBox(string characters, int width, int height, double scale = 2, Color? color = null)
         {
             Image bmp = DrawMessage(characters, width, height, scale, color);
-            
+
+            if (bmp == null)
+                return null;
+
+            using (bmp)
             using (var s = new MemoryStream())
             {
                 bmp.Save(s, ImageFormat.Png);
-                return s.GetBuffer();
+                return s.ToArray();
             }
         }
 
         public byte[] DrawBackgroundBox(int width, int height)
         {
-            Image bmp = DrawBackground(width, height, null);
-
+            using (Image bmp = DrawBackground(width, height, null))
             using (var s = new MemoryStream())
             {
                 bmp.Save(s, ImageFormat.Png);
-                return s.GetBuffer();
+                return s.ToArray();
             }
         }
 
@@ -224,11 +230,11 @@ namespace Xamarin.Forms.WPF
         }
         private static byte[] DecodeImageToByteArray(string filename)
         {
-            Image bmp = DecodeImage(filename);
+            using (Image bmp = DecodeImage(filename))
             using (var s = new MemoryStream())
             {
                 bmp.Save(s, ImageFormat.Png);
-                return s.GetBuffer();
+                return s.ToArray();
             }
         }
         /// <summary>
@@ -284,8 +290,8 @@ namespace Xamarin.Forms.WPF
             base.OnMouseMove(e);
 
             var adjustY = (int)(WindowHeight - app.MainPage.Height);
-            // Unlike the button handlers, move coordinates are not multiplied by the DPI scale.
-            app.OnMouseMove(sender, (float)e.GetPosition(this).X, (float)e.GetPosition(this).Y-adjustY);
+            var dpiScale = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
+            app.OnMouseMove(sender, (float)e.GetPosition(this).X * (float)dpiScale, (float)e.GetPosition(this).Y * (float)dpiScale - adjustY);
         }
 
         protected void OnMouseWheel(object sender, MouseWheelEventArgs e)
@@ -309,6 +315,7 @@ namespace Xamarin.Forms.WPF
         {
             if (characters == null || characters.Length < 2)
                 return null;
+            characters = characters.Replace("\r\n", "\n");
             int width = (int)(16 * scale);
             int height = (int)(16 * scale);
             if (forcedWidth > 0)
@@ -337,7 +344,10 @@ namespace Xamarin.Forms.WPF
                     // A space at the start of a row is skipped, so wrapped lines do not begin with
                     // a blank.
                     if (lookahead_x_start == scale && c == ' ')
+                    {
+                        pos++;
                         continue;
+                    }
                     // The lookahead sums the advance of the whole word from here. If it would
                     // reach the limit, the row breaks before the word instead of splitting it.
                     for (int i = pos; i < line.ToCharArray().Length && line[i] != ' ' && line[i] != '\n'; i++)
@@ -405,8 +415,7 @@ namespace Xamarin.Forms.WPF
                     int x = 0;
                     int y = 0;
                     int pos = -1;
-                    // The drawing pass walks the normalized text, but the lookahead indexes the
-                    // raw string. Positions agree only while the text has no "\r\n".
+                    // The drawing pass and the lookahead both walk the normalized text.
                     foreach (char c in characters.Replace("\r\n", "\n").ToCharArray())
                     {
                         pos++;
@@ -509,7 +518,8 @@ namespace Xamarin.Forms.WPF
                     }
                 }
             }
-            
+            penBlack.Dispose();
+            penColor.Dispose();
         }
         #endregion
 
@@ -524,7 +534,7 @@ namespace Xamarin.Forms.WPF
         {
             using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
             {
-                SolidBrush backgroundBrush = new SolidBrush(Color.FromRgba(32, 72, 152, 192));
+                using (SolidBrush backgroundBrush = new SolidBrush(Color.FromRgba(32, 72, 152, 192)))
                 using (Graphics context = Graphics.FromImage(bitmap))
                 {
                     context.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighSpeed;
@@ -591,7 +601,8 @@ namespace Xamarin.Forms.WPF
             Image image = DrawString(characters, scale, color, width - 32, height - 32);
             if (image == null)
                 return null;
-            return DrawBackground(width, height, image);
+            using (image)
+                return DrawBackground(width, height, image);
         }
 
         private Image DrawMessage(string characters, double scale, Color? color = null)
@@ -605,7 +616,8 @@ namespace Xamarin.Forms.WPF
             // The 32 adds the 16-pixel border on both sides.
             int width = image.Width + 32;
             int height = image.Height + 32;
-            return DrawBackground(width, height, image);
+            using (image)
+                return DrawBackground(width, height, image);
         }
         #endregion
 
@@ -653,7 +665,7 @@ namespace Xamarin.Forms.WPF
 
         private readonly SF3Patcher.App app;
         private readonly Dictionary<ushort, Glyph> glyphs;
-        private bool KeyPressed;
+        private volatile bool KeyPressed;
 
         #endregion
     }

@@ -42,6 +42,11 @@ namespace SF3Patcher.Tests
             Assert.Equal(("SEGA SEGASATURN", "T-1234", "V1.001", "JU", "TEST"), (again.HardwareTitle, again.ProductNumber, again.Version, again.CompatibleAreaSymbols, again.GameTitle));
             Assert.Equal("For JAPAN.", Encoding.ASCII.GetString(raw, 0xE04, 10));
             Assert.Equal("For USA and CANADA.", Encoding.ASCII.GetString(raw, 0xE24, 19));
+
+            // The stack word at 0xE8 is binary: high bytes and a trailing 0x20 come back as they were.
+            byte[] stack = { 0x06, 0x0F, 0xFF, 0x20 };
+            stack.CopyTo(raw, 0xE8);
+            Assert.Equal(stack, new IPBin(raw).ToArray().Skip(0xE8).Take(4));
         }
 
         [Fact]

@@ -17,6 +17,9 @@ namespace SF3Patcher.Tests
             var host = new TestHost();
             var app = StandInPlatformServices.OnMainThread(() => new App(host));
             var page = (MainPage)app.MainPage;
+            var box = page.FindByName<MessageBox>("MessageBox");
+            double? shownAt = null;
+            box.PropertyChanged += (sender, e) => { if (e.PropertyName == "IsVisible" && box.IsVisible) shownAt ??= box.Opacity; };
             StandInPlatformServices.Render(page, new Rectangle(0, 0, 960, 720));
 
             host.WaitForText("Searching for games to patch.");
@@ -25,10 +28,17 @@ namespace SF3Patcher.Tests
             host.WaitFor(() => host.Count(t => t == TryAgain) >= 2, "the question asked again");
             Assert.Equal(0, host.Count(t => t.StartsWith("If there are no more discs")));
 
+            // A click on No while No is highlighted answers No.
             host.Press(app.OnKeyDown, app.OnKeyUp, Right);
-            host.Press(app.OnKeyDown, app.OnKeyUp, Return);
+            var input = page.FindByName<InputBox>("InputBox");
+            var no = input.FindByName<AnimatedGIF>("NoButton");
+            host.WaitFor(() => no.IsPlaying && input.Opacity >= 0.9, "No highlighted");
+            var bounds = StandInPlatformServices.OnMainThread(() => input.AbsolutePoint(no));
+            StandInPlatformServices.OnMainThread(() => { app.OnMouseUp(host, (float)bounds.Center.X, (float)bounds.Center.Y); return true; });
             host.WaitFor(() => page.alive.IsCompleted, "the session's end");
             Assert.Equal(1, host.Count(t => t == "Goodbye"));
+            // The hidden message box is shown before it fades in, not after.
+            Assert.Equal(0, shownAt);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace SF3Patcher.Views
         public bool Selected => OnBox.Selected;
         public static readonly BindableProperty SourceProperty =
           BindableProperty.Create("Source", typeof(ListBoxModel), typeof(ListBoxModel), null, BindingMode.OneWay, null, OnSourceChanged);
-        public ListBoxModel Source { get; set; }
+        public ListBoxModel Source { get { return (ListBoxModel)GetValue(SourceProperty); } set { SetValue(SourceProperty, value); } }
         public bool AlwaysCenterX { get; set; }
         public bool AlwaysCenterY { get; set; }
         private static void OnSourceChanged(BindableObject bindable, object oldValue, object newValue)
@@ -115,9 +115,9 @@ namespace SF3Patcher.Views
         public bool OnMouseDown(object sender, float x, float y)
         {
             // A 1x1 rectangle at the pointer turns the hit test into a point-in-rectangle check.
+            // Only the release switches, so a held click switches once.
             if (AbsolutePoint(Choice, ref AbsolutePointCache).IntersectsWith(new Rect(x, y, 1, 1)))
             {
-                BarGestureRecognizer_Clicked(sender, null);
                 return true;
             }
             return false;

@@ -298,11 +298,11 @@ namespace SF3Patcher.Views
         }
 
         /// <summary>
-        /// Mirrors the Yes handler: true only while No is highlighted.
+        /// Mirrors the Yes handler: false while No is highlighted.
         /// </summary>
         public void NoClickGestureRecognizer_Clicked(object sender, EventArgs e)
         {
-            result = NoButton.IsPlaying;
+            result = !NoButton.IsPlaying;
             StopAnimate(YesButton);
             StopAnimate(NoButton);
         }

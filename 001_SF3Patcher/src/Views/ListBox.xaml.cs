@@ -190,7 +190,8 @@ namespace SF3Patcher.Views
 
         public void OnMouseDown(object sender, float x, float y)
         {
-            // Pass: the switches act on release only, so a held click switches once.
+            foreach (var entry in entries)
+                entry.ChoiceBoxControl.OnMouseDown(sender, x, y);
         }
 
         public void OnMouseUp(object sender, float x, float y)

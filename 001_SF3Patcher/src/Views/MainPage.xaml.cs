@@ -164,7 +164,7 @@ namespace SF3Patcher.Views
 			Bookcase.IsVisible = visible;
 			Gabriel.IsVisible = visible;
 
-			if (IsVisible == false) {
+			if (visible == false) {
 				Star.Reset();
 				Globe.Reset();
 				Eyes.AbortAnimation("Blinking");
@@ -244,8 +244,8 @@ namespace SF3Patcher.Views
 
 		void CheckDrives()
 		{
-			// The only ways out are the returns below. After an exception the drives are scanned
-			// again from the start.
+			// The only ways out are the returns below. After an exception the user is told and
+			// asked whether to scan the drives again from the start.
 			while (true)
 			{
 				try
@@ -296,7 +296,10 @@ namespace SF3Patcher.Views
 				}
 				catch (Exception e)
 				{
-					e.ToString();
+					if (InputMessage($"{e.Message.Replace('\\', '/')}\nWould you like to try again?") == false)
+					{
+						return;
+					}
 				}
 			}
 		}

@@ -78,7 +78,7 @@ namespace SF3Patcher.Views
         /// </summary>
         private static void OnTextChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            (bindable as MessageBox).Text = newValue.ToString();
+            (bindable as MessageBox).Text = newValue?.ToString();
         }
 
         private static void OnSelectedChanged(BindableObject bindable, object oldValue, object newValue)
@@ -166,11 +166,12 @@ namespace SF3Patcher.Views
                                 CenterX();
                             if (AlwaysCenterY)
                                 CenterY();
-                            // Opacity is first set to 0 at once, then faded to 1 over FadeTime, so
-                            // every new message fades in, even if the box was already showing.
+                            // Opacity is first set to 0 at once, then the box is shown and faded
+                            // to 1 over FadeTime, so every new message fades in, even if the box
+                            // was already showing.
                             await this.FadeTo(0, 0, Easing.SinOut);
-                            await this.FadeTo(1.0, FadeTime, Easing.SinIn);
                             IsVisible = true;
+                            await this.FadeTo(1.0, FadeTime, Easing.SinIn);
                         }
                         else
                         {
