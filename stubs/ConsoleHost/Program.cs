@@ -1,4 +1,4 @@
-// STAND-IN: the program's WPF window (002_XamarinFormsWPF/src/MainWindow), which does not run on
+// STAND-IN: the program's WPF window (XamarinFormsWPF/MainWindow), which does not run on
 // this machine. It hosts the shared app as MainWindow does, with a plain renderer that prints the
 // text it is asked to draw, and turns typed words into the keys MainWindow passes on.
 using System;
