@@ -26,7 +26,7 @@ namespace SF3Patcher
             [In] uint dwMoveMethod);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool ReadFile(System.IntPtr hFile, byte[] buffer, uint BytesToRead, out uint BytedRead, System.IntPtr Overlapped);
+        public static extern bool ReadFile(System.IntPtr hFile, byte[] buffer, uint BytesToRead, out uint BytesRead, System.IntPtr Overlapped);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern SafeFileHandle CreateFile(

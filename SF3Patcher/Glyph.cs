@@ -17,7 +17,7 @@ namespace SF3Patcher
         readonly Lazy<byte[]> _trimmed;
         [IgnoreDataMember] 
         Lazy<Bitmap> _bitmap;
-        public byte[] ProduceNNByteArray;
+        public byte[] NNByteArray;
         public Glyph(ushort unicode, byte[] bits, bool isExtended = false, uint width = 16)
         {
             Unicode = unicode;
@@ -104,7 +104,7 @@ namespace SF3Patcher
             NNImageScale = scale;
             // The byte array is rebuilt immediately, so a new scale replaces the cached array at
             // once.
-            ProduceNNByteArray = ProduceNNByteArrayInner();
+            NNByteArray = ProduceNNByteArray();
         }
 
         string ToStringFunction()
@@ -175,7 +175,7 @@ namespace SF3Patcher
             }
         }
 
-        byte[] ProduceNNByteArrayInner()
+        byte[] ProduceNNByteArray()
         {
             if (Width == 0) return null;
             try
@@ -249,13 +249,13 @@ namespace SF3Patcher
             // with 0xff.
             for (var px = 0; px < 16; ++px)
             {
-                int raise = 0;
+                int inked = 0;
                 for (int py = 0; py < 16; py++)
                 {
-                    raise += (glyph[(py * 16 + px)] != 0xff) ? glyph[(py * 16 + px)] : 0;
+                    inked += (glyph[(py * 16 + px)] != 0xff) ? glyph[(py * 16 + px)] : 0;
                 }
 
-                if (raise == 0)
+                if (inked == 0)
                 {
                     for (int px2 = px; px2 < 16; ++px2)
                     {
@@ -265,15 +265,15 @@ namespace SF3Patcher
                         }
                     }
 
-                    int console = 0;
+                    int total = 0;
                     for (var py = 0; py < 16; ++py)
                     {
-                        console += glyph[(py * 16 + px)];
+                        total += glyph[(py * 16 + px)];
                     }
 
                     // If the column shifted in is not fully 0xff (16 * 0xff = 0xff0), it is
                     // checked again; a column of pure padding stops the loop.
-                    if (console < 0xff0)
+                    if (total < 0xff0)
                         px--;
 
                 }
@@ -282,13 +282,13 @@ namespace SF3Patcher
             for (var py = 0; py < 16; ++py)
             {
 
-                int raise = 0;
+                int inked = 0;
                 for (var px = 0; px < 16; ++px)
                 {
-                    raise += (glyph[(py * 16 + px)] != 0xff) ? glyph[(py * 16 + px)] : 0;
+                    inked += (glyph[(py * 16 + px)] != 0xff) ? glyph[(py * 16 + px)] : 0;
                 }
 
-                if (raise == 0)
+                if (inked == 0)
                 {
                     for (var py2 = py; py2 < 16; ++py2)
                     {
@@ -298,13 +298,13 @@ namespace SF3Patcher
                         }
                     }
 
-                    int console = 0;
+                    int total = 0;
                     for (var px = 0; px < 16; ++px)
                     {
-                        console += glyph[(py * 16 + px)];
+                        total += glyph[(py * 16 + px)];
                     }
 
-                    if (console < 0xff0)
+                    if (total < 0xff0)
                         py--;
 
                 }
@@ -361,17 +361,17 @@ namespace SF3Patcher
 
             public void CleanUp()
             {
-                var rename = new Dictionary<string, byte[]>();
+                var trimmed = new Dictionary<string, byte[]>();
                 foreach (var f in this)
                 {
                     // Glyphs with equal Bits share a key, so the last one wins. Reading Trimmed
                     // here builds every trimmed form.
-                    rename[f.ToString()] = f.Trimmed;
+                    trimmed[f.ToString()] = f.Trimmed;
                 }
 
                 foreach (var f in this.Where(w => w.Unicode == 0))
                 {
-                    _ = rename[f.ToString()]?.Length;
+                    _ = trimmed[f.ToString()]?.Length;
                 }
             }
         }

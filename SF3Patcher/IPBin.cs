@@ -149,8 +149,8 @@ namespace SF3Patcher
                     writer.Seek(0xE00, SeekOrigin.Begin);
                     // Each letter found in the area symbols adds one region entry, in dictionary
                     // order, not the order of the symbols.
-                    var approp = securityCodes.Where(k => CompatibleAreaSymbols.Contains(k.Key));
-                    foreach (var f in approp)
+                    var areas = securityCodes.Where(k => CompatibleAreaSymbols.Contains(k.Key));
+                    foreach (var f in areas)
                     {
                         // Writes little-endian 32-bit values taken as raw header words.
                         writer.Write(150998688);

@@ -494,11 +494,11 @@ namespace Xamarin.Forms.WPF
                 color = Color.White;
             Rectangle dst = new Rectangle(0, 0, (int)glyph.NNImageScale, (int)glyph.NNImageScale);
 
-            byte[] data = glyph.ProduceNNByteArray;
+            byte[] data = glyph.NNByteArray;
 
 
-            SolidBrush penBlack = new SolidBrush(System.Drawing.Color.Black);
-            SolidBrush penColor = new SolidBrush(color.Value);
+            SolidBrush brushBlack = new SolidBrush(System.Drawing.Color.Black);
+            SolidBrush brushColor = new SolidBrush(color.Value);
 
             // The loops step by the scale, so each source pixel is sampled once. At scale 2 on a
             // 32x32 buffer, that is 16x16 samples.
@@ -510,16 +510,16 @@ namespace Xamarin.Forms.WPF
                     {
                         dst.X = x + i + (int)glyph.NNImageScale;
                         dst.Y = y + j + (int)glyph.NNImageScale;
-                        context.FillRectangle(penBlack, dst);
+                        context.FillRectangle(brushBlack, dst);
 
                         dst.X = x + i;
                         dst.Y = y + j;
-                        context.FillRectangle(penColor, dst);
+                        context.FillRectangle(brushColor, dst);
                     }
                 }
             }
-            penBlack.Dispose();
-            penColor.Dispose();
+            brushBlack.Dispose();
+            brushColor.Dispose();
         }
         #endregion
 

@@ -34,7 +34,7 @@ namespace SF3Patcher.Views
             {
                 // Only file sources are decoded into frames.
                 if (value is FileImageSource source)
-                    Animate(source.File);
+                    LoadFrames(source.File);
                 base.Source = value;
             }
         }
@@ -81,7 +81,7 @@ namespace SF3Patcher.Views
                  ended = (d == 1);
                  }, AnimationRate, AnimationRate * (uint)list.Count, null, finished, () => IsPlaying);
         }
-        void Animate(string filename)
+        void LoadFrames(string filename)
         {
             frames = MainPage.methods.DecodeGIF(filename);  
         }

@@ -16,8 +16,8 @@ namespace SF3Patcher.Views
     public partial class ListBox : ContentView
     {
         List<ListBoxModel> entries = new List<ListBoxModel>();
-        string patchFilename;
-        string contentFilename;
+        string product;
+        string version;
         int highlighted;
         bool shown;
         volatile bool closed;
@@ -35,13 +35,13 @@ namespace SF3Patcher.Views
         }
 
         /// <summary>
-        /// Makes one row per entry, the categories in order; the names are the disc's folders in
-        /// each patch.
+        /// Makes one row per entry, the categories in order; product and version name the disc's
+        /// folders in each patch.
         /// </summary>
-        public void Setup(List<ListBoxModel> general, List<ListBoxModel> bugfixes, List<ListBoxModel> qol, List<ListBoxModel> mods, string patchFilename, string contentFilename)
+        public void Setup(List<ListBoxModel> general, List<ListBoxModel> bugfixes, List<ListBoxModel> qol, List<ListBoxModel> mods, string product, string version)
         {
-            this.patchFilename = patchFilename;
-            this.contentFilename = contentFilename;
+            this.product = product;
+            this.version = version;
             entries = general.Concat(bugfixes).Concat(qol).Concat(mods).ToList();
             highlighted = 0;
             shown = false;
@@ -70,7 +70,7 @@ namespace SF3Patcher.Views
         HashSet<string> SuppliedFiles(ListBoxModel entry)
         {
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var folder in new[] { Path.Combine(entry.Path, patchFilename), Path.Combine(entry.Path, patchFilename, contentFilename) })
+            foreach (var folder in new[] { Path.Combine(entry.Path, product), Path.Combine(entry.Path, product, version) })
                 if (Directory.Exists(folder))
                     names.UnionWith(Directory.GetFiles(folder).Select(Path.GetFileName));
             return names;

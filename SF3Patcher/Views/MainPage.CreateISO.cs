@@ -14,7 +14,7 @@ namespace SF3Patcher.Views {
         /// Runs on a worker thread: UI changes are marshalled to the main thread and awaited with
         /// Wait, which would deadlock if called from the main thread.
         /// </summary>
-        private void CreateISO((DriveInfo drive, string edition, string region) drive) {
+        private void CreateISO((DriveInfo drive, string product, string version) drive) {
             List<ListBoxModel> listBoxModels = null;
             try {
                 listBoxModels = PreparePatches(drive);
@@ -36,7 +36,7 @@ namespace SF3Patcher.Views {
 
             Talk("Where would you like to save?");
             MessageBox.Text = "Where would you like to save?";
-            string file = methods.SaveFileDialog(drive.edition + "_" + drive.region);
+            string file = methods.SaveFileDialog(drive.product + "_" + drive.version);
 
             MessageBox.Text = "";
             // An empty name left after removing the extension means the save dialog was cancelled;

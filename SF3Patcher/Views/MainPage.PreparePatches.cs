@@ -16,31 +16,31 @@ namespace SF3Patcher.Views
     {
 
         /// <summary>
-        /// Builds the patch list for one disc version: drive.PatchFilename and
-        /// drive.ContentFilename name the per-version subfolders a patch must hold files in.
+        /// Builds the patch list for one disc version: drive.product and drive.version name the
+        /// subfolders a patch must hold files in.
         /// Returns only the entries still enabled after the user's optional customization.
         /// </summary>
-        private List<ListBoxModel> PreparePatches((DriveInfo Drive, string PatchFilename, string ContentFilename) drive)
+        private List<ListBoxModel> PreparePatches((DriveInfo drive, string product, string version) drive)
         {
             string patchesDir = Path.Combine(Directory.GetCurrentDirectory(), "Patches");
             // The Patches folder must exist, since GetDirectories throws when it is missing;
             // Custom Mods is checked first and skipped when absent.
-            string[] patchesFilenames = Directory.GetDirectories(patchesDir);
+            string[] patchFolders = Directory.GetDirectories(patchesDir);
             string modsDir = Path.Combine(Directory.GetCurrentDirectory(), "Custom Mods");
             if (Directory.Exists(modsDir))
-                patchesFilenames = patchesFilenames.Concat(Directory.GetDirectories(modsDir)).ToArray();
+                patchFolders = patchFolders.Concat(Directory.GetDirectories(modsDir)).ToArray();
 
             List<ListBoxModel> generalList = new(), bugfixesList = new(), QOLList = new(), modsList = new();
-            foreach (string patchesFilename in patchesFilenames)
+            foreach (string patchFolder in patchFolders)
             {
-                string metadataFile = Path.Combine(patchesFilename, "metadata.json");
-                bool patchHasPatchFilename = Directory.Exists(Path.Combine(patchesFilename, drive.PatchFilename));
-                bool patchHasContentFilename = Directory.Exists(Path.Combine(patchesFilename, drive.PatchFilename, drive.ContentFilename));
-                // A patch counts only if its version folder or the content folder inside it holds
+                string metadataFile = Path.Combine(patchFolder, "metadata.json");
+                bool hasProductFolder = Directory.Exists(Path.Combine(patchFolder, drive.product));
+                bool hasVersionFolder = Directory.Exists(Path.Combine(patchFolder, drive.product, drive.version));
+                // A patch counts only if its product folder or the version folder inside it holds
                 // at least one file directly; files in deeper subfolders are not counted here.
-                bool hasFile = patchHasPatchFilename && Directory.GetFiles(Path.Combine(patchesFilename, drive.PatchFilename)).Length != 0;
-                bool hasStreamingAssetsFile = patchHasContentFilename && Directory.GetFiles(Path.Combine(patchesFilename, drive.PatchFilename, drive.ContentFilename)).Length != 0;
-                bool hasFilesToPatch = hasFile || hasStreamingAssetsFile;
+                bool hasProductFile = hasProductFolder && Directory.GetFiles(Path.Combine(patchFolder, drive.product)).Length != 0;
+                bool hasVersionFile = hasVersionFolder && Directory.GetFiles(Path.Combine(patchFolder, drive.product, drive.version)).Length != 0;
+                bool hasFilesToPatch = hasProductFile || hasVersionFile;
                 
                 // Folders without metadata.json or without files for this version are skipped
                 // silently, so they never appear in the lists.
@@ -60,7 +60,7 @@ namespace SF3Patcher.Views
                                 Text = data.text,
                                 Description = data.desc,
                                 Enabled = data.enabled,
-                                Path = patchesFilename,
+                                Path = patchFolder,
                                 Priority = data.priority ?? 9999
                             });
 
@@ -70,7 +70,7 @@ namespace SF3Patcher.Views
                                 Text = data.text,
                                 Description = data.desc,
                                 Enabled = data.enabled,
-                                Path = patchesFilename,
+                                Path = patchFolder,
                                 Priority = data.priority ?? 9999
                             });
 
@@ -80,7 +80,7 @@ namespace SF3Patcher.Views
                                 Text = data.text,
                                 Description = data.desc,
                                 Enabled = data.enabled,
-                                Path = patchesFilename,
+                                Path = patchFolder,
                                 Priority = data.priority ?? 9999
                             });
 
@@ -90,14 +90,14 @@ namespace SF3Patcher.Views
                                 Text = data.text,
                                 Description = data.desc,
                                 Enabled = data.enabled,
-                                Path = patchesFilename,
+                                Path = patchFolder,
                                 Priority = data.priority ?? 9999
                             });
                     }
                     catch (Exception patchCrash)
                     {
                         patchCrash.ToString();
-                        throw new Exception("Error with patch file:" + Path.GetFileName(patchesFilename), patchCrash);
+                        throw new Exception("Error with patch file:" + Path.GetFileName(patchFolder), patchCrash);
                     }
                 }
             }
@@ -108,7 +108,7 @@ namespace SF3Patcher.Views
             modsList.Sort((x, y) => x.Priority.CompareTo(y.Priority));
 
             // Setup the checklists
-            ListBox.Setup(generalList, bugfixesList, QOLList, modsList, drive.PatchFilename, drive.ContentFilename);
+            ListBox.Setup(generalList, bugfixesList, QOLList, modsList, drive.product, drive.version);
 
             // check for error patchers
             if (ListBox.ErrorCheck())

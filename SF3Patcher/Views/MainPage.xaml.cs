@@ -250,7 +250,7 @@ namespace SF3Patcher.Views
 			{
 				try
 				{
-					List<(DriveInfo info, string version, string product)> drives = CDTools.GetDrives();
+					List<(DriveInfo drive, string product, string version)> drives = CDTools.GetDrives();
 				
 					// Keeps scanning until a disc is found or the user declines to retry.
 					while (drives.Count == 0)
@@ -263,15 +263,15 @@ namespace SF3Patcher.Views
 						drives = CDTools.GetDrives();
 					}
 
-					foreach ((DriveInfo drive, string version, string product) d in drives)
+					foreach ((DriveInfo drive, string product, string version) d in drives)
 					{
-						if (CDTools.VersionKnown(d.version, d.product) == false)
+						if (CDTools.VersionKnown(d.product, d.version) == false)
 						{
 							Message(
-								$"Unknown Version {d.version}_{d.product}.\nPlease email support@patcher.example\nor visit www.fanforum.example\nto notify somebody this version exists.\nSome patches may not apply due to the\nversion being unknown.\nPress any key to continue.");
+								$"Unknown Version {d.product}_{d.version}.\nPlease email support@patcher.example\nor visit www.fanforum.example\nto notify somebody this version exists.\nSome patches may not apply due to the\nversion being unknown.\nPress any key to continue.");
 						}
 
-						LoadBoxArt(d.version, d.product);
+						LoadBoxArt(d.product, d.version);
 
 						bool patch = InputMessage($"Would you like to patch\n{d.drive.VolumeLabel}?");
 

@@ -38,7 +38,7 @@ namespace SF3Patcher.Tests
             Assert.True(i.Right < w.Right);
             Assert.Equal(2 * i.Bits[1], i.NNRight);
             // Row 0 (two scaled rows of 32 pixels at scale 2) is blank although Bits[1] is set.
-            Assert.All(w.ProduceNNByteArray.Take(2 * 32), b => Assert.Equal(0, b));
+            Assert.All(w.NNByteArray.Take(2 * 32), b => Assert.Equal(0, b));
         }
 
         [Fact]
