@@ -27,16 +27,12 @@ namespace SF3Patcher
             // 32 / 2 = 16 rows. Width must be a multiple of 8 and at least 8, or the division by
             // zero throws.
             Height = (uint)bits.Length / (width / 8);
-            _bitmap = null;
-            // The producers are captured as delegates so the bitmap, string and trimmed form are
-            // built only on first use, not during construction.
-            var bitmap = ProduceBitmap;
-            var toString = ToStringFunction;
-            _bitmap = new Lazy<Bitmap>(() => bitmap());
-            _toString = new Lazy<string>(() => toString());
+            // The bitmap, string and trimmed form are built only on first use, not during
+            // construction.
+            _bitmap = new Lazy<Bitmap>(ProduceBitmap);
+            _toString = new Lazy<string>(ToStringFunction);
             IsExtended = isExtended;
-            var trimmed = GlyphTrim;
-            _trimmed = new Lazy<byte[]>(() => trimmed());
+            _trimmed = new Lazy<byte[]>(GlyphTrim);
             // This runs eagerly, so every glyph builds its scale-2 byte array as soon as it is
             // constructed.
             SetNNScale(2);

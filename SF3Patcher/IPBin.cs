@@ -78,74 +78,36 @@ namespace SF3Patcher
                 {
                     writer.Write(rawData);
                     writer.Seek(0, SeekOrigin.Begin); //start of stream
-                    var info = new List<byte>(16);
 
                     // Each field is cut and padded to a fixed width so that the offsets match the
                     // ones read in Init. Non-ASCII text encodes to more bytes in UTF-8 and would
                     // shift later fields.
-                    info.AddRange(Encoding.UTF8.GetBytes(HardwareTitle.Substring(0,Math.Min(HardwareTitle.Length,16)).PadRight(16, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(16);
-                    info.AddRange(Encoding.UTF8.GetBytes(MakerID.Substring(0, Math.Min(MakerID.Length, 16)).PadRight(16, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(10);
-                    info.AddRange(Encoding.UTF8.GetBytes(ProductNumber.Substring(0, Math.Min(ProductNumber.Length, 10)).PadRight(10, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(6);
-                    info.AddRange(Encoding.UTF8.GetBytes(Version.Substring(0, Math.Min(Version.Length, 6)).PadRight(6, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(8);
-                    info.AddRange(Encoding.UTF8.GetBytes(ReleaseDate.Substring(0, Math.Min(ReleaseDate.Length, 8)).PadRight(8, ' ')));
-                    writer.Write(info.ToArray());
+                    writer.Write(Encoding.UTF8.GetBytes(HardwareTitle.Substring(0,Math.Min(HardwareTitle.Length,16)).PadRight(16, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(MakerID.Substring(0, Math.Min(MakerID.Length, 16)).PadRight(16, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(ProductNumber.Substring(0, Math.Min(ProductNumber.Length, 10)).PadRight(10, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(Version.Substring(0, Math.Min(Version.Length, 6)).PadRight(6, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(ReleaseDate.Substring(0, Math.Min(ReleaseDate.Length, 8)).PadRight(8, ' ')));
                     
                     
-                    info = new List<byte>(8);
-                    info.AddRange(Encoding.UTF8.GetBytes(DeviceInformation.Substring(0, Math.Min(DeviceInformation.Length, 8)).PadRight(8, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(10);
-                    info.AddRange(Encoding.UTF8.GetBytes(CompatibleAreaSymbols.Substring(0, Math.Min(CompatibleAreaSymbols.Length, 10)).PadRight(10, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(6);
-                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(6, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(16);
-                    info.AddRange(Encoding.UTF8.GetBytes(CompatiblePeripherals.Substring(0, Math.Min(CompatiblePeripherals.Length, 16)).PadRight(16, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(112);
-                    info.AddRange(Encoding.UTF8.GetBytes(GameTitle.Substring(0, Math.Min(GameTitle.Length, 112)).PadRight(112, ' ')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(16);
+                    writer.Write(Encoding.UTF8.GetBytes(DeviceInformation.Substring(0, Math.Min(DeviceInformation.Length, 8)).PadRight(8, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(CompatibleAreaSymbols.Substring(0, Math.Min(CompatibleAreaSymbols.Length, 10)).PadRight(10, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes("".PadRight(6, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(CompatiblePeripherals.Substring(0, Math.Min(CompatiblePeripherals.Length, 16)).PadRight(16, ' ')));
+                    writer.Write(Encoding.UTF8.GetBytes(GameTitle.Substring(0, Math.Min(GameTitle.Length, 112)).PadRight(112, ' ')));
                     // Reserved areas are written as zeros or spaces, matching the skipped reads in
                     // Init.
-                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(16, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
+                    writer.Write(Encoding.UTF8.GetBytes("".PadRight(16, '\0')));
                     // Numeric-style fields are padded with NUL rather than spaces, and written
                     // byte for byte.
-                    info.AddRange(Words.GetBytes(IPSize.Substring(0, Math.Min(IPSize.Length, 4)).PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Words.GetBytes(StackM.Substring(0, Math.Min(StackM.Length, 4)).PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Words.GetBytes(StackS.Substring(0, Math.Min(StackS.Length, 4)).PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Words.GetBytes(ReadAddress.Substring(0, Math.Min(ReadAddress.Length, 4)).PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Words.GetBytes(ReadSize.Substring(0, Math.Min(ReadSize.Length, 4)).PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
+                    writer.Write(Words.GetBytes(IPSize.Substring(0, Math.Min(IPSize.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
+                    writer.Write(Words.GetBytes(StackM.Substring(0, Math.Min(StackM.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(Words.GetBytes(StackS.Substring(0, Math.Min(StackS.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(Words.GetBytes(ReadAddress.Substring(0, Math.Min(ReadAddress.Length, 4)).PadRight(4, '\0')));
+                    writer.Write(Words.GetBytes(ReadSize.Substring(0, Math.Min(ReadSize.Length, 4)).PadRight(4, '\0')));
                     
-                    info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
-                    info = new List<byte>(4);
-                    info.AddRange(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
-                    writer.Write(info.ToArray());
+                    writer.Write(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
+                    writer.Write(Encoding.UTF8.GetBytes("".PadRight(4, '\0')));
                     writer.Seek(0xE00, SeekOrigin.Begin);
                     // Each letter found in the area symbols adds one region entry, in dictionary
                     // order, not the order of the symbols.

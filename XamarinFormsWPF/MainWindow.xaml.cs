@@ -327,7 +327,7 @@ namespace Xamarin.Forms.WPF
             // the right and below.
             int x_start = (int)scale;
             int y_start = 0;
-            var lines = characters.Replace("\r\n", "\n").Split('\n');
+            var lines = characters.Split('\n');
             foreach(var line in lines)
             {
                 var linePassed = line;
@@ -350,7 +350,7 @@ namespace Xamarin.Forms.WPF
                     }
                     // The lookahead sums the advance of the whole word from here. If it would
                     // reach the limit, the row breaks before the word instead of splitting it.
-                    for (int i = pos; i < line.ToCharArray().Length && line[i] != ' ' && line[i] != '\n'; i++)
+                    for (int i = pos; i < line.Length && line[i] != ' ' && line[i] != '\n'; i++)
                     {
                         if (glyphs.ContainsKey(line[i]))
                         {
@@ -416,11 +416,11 @@ namespace Xamarin.Forms.WPF
                     int y = 0;
                     int pos = -1;
                     // The drawing pass and the lookahead both walk the normalized text.
-                    foreach (char c in characters.Replace("\r\n", "\n").ToCharArray())
+                    foreach (char c in characters.ToCharArray())
                     {
                         pos++;
                         int lookahead_x = x;
-                        for (int i = pos; i < characters.ToCharArray().Length && characters[i] != ' ' && characters[i] != '\n'; i++)
+                        for (int i = pos; i < characters.Length && characters[i] != ' ' && characters[i] != '\n'; i++)
                         {
                             if (glyphs.ContainsKey(characters[i]))
                             {
@@ -628,18 +628,18 @@ namespace Xamarin.Forms.WPF
             // Clearing WS_MAXIMIZEBOX removes the maximize button, so the window keeps its fixed
             // pixel layout.
             var value = GetWindowLong(hwnd, GWL_STYLE);
-            SetWindowLong(hwnd, GWL_STYLE, (int)(value & ~WS_MAXIMIZEBOX));
+            SetWindowLong(hwnd, GWL_STYLE, value & ~WS_MAXIMIZEBOX);
 
             var dpiScale = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice.M11;
 
             // The size is given in device-independent units so the client area is 960x720 device
             // pixels at any DPI. The +2 and +37 allow for the window frame and title bar.
-            window.Width = (double)(MainWindowWidth / dpiScale) + 2;
-            window.Height = ((double)MainWindowHeight / (double)dpiScale) + 37;
+            window.Width = MainWindowWidth / dpiScale + 2;
+            window.Height = MainWindowHeight / dpiScale + 37;
 
             // The page is scaled by the inverse of the DPI factor and anchored top-left, so its
             // layout in device pixels fills the client area exactly.
-            app.MainPage.Scale = 1.0 / (double)dpiScale;
+            app.MainPage.Scale = 1.0 / dpiScale;
             app.MainPage.AnchorX = 0;
             app.MainPage.AnchorY = 0;
         }

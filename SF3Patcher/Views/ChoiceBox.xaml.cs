@@ -153,10 +153,10 @@ namespace SF3Patcher.Views
             var parent = view.ParentView;
             while (parent != null)
             {
-                if (parent is ScrollView)
+                if (parent is ScrollView scroll)
                 {
-                    x -= (parent as ScrollView)?.ScrollX ?? 0;
-                    y -= (parent as ScrollView)?.ScrollY ?? 0;
+                    x -= scroll.ScrollX;
+                    y -= scroll.ScrollY;
                 }
                 x += parent.X + parent.TranslationX;
                 y += parent.Y + parent.TranslationY;

@@ -28,7 +28,6 @@ namespace SF3Patcher.Views
                 // Source is set before _sourceName, so if decoding throws, SourceName keeps its
                 // previous name even though the caller assigned a new one.
                 this.Source = DecodePNGAsStream("Background", value);
-                var width = this.Width;
                 _sourceName = value;
             }
         }

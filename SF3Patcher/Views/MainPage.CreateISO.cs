@@ -25,7 +25,7 @@ namespace SF3Patcher.Views {
                 string path = Path.Combine(AppContext.BaseDirectory, "errors.log");
                 string[] errors = File.Exists(path) ? File.ReadAllLines(path) : new string[0];
                 errors = errors.Append($"{DateTime.Now}:{ex.Message}").ToArray();
-                File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "errors.log"), errors);
+                File.WriteAllLines(path, errors);
 
                 Message("Failed." +
                     $"\nAn error has occured preparing patches:" +

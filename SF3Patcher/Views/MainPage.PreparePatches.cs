@@ -96,7 +96,6 @@ namespace SF3Patcher.Views
                     }
                     catch (Exception patchCrash)
                     {
-                        patchCrash.ToString();
                         throw new Exception("Error with patch file:" + Path.GetFileName(patchFolder), patchCrash);
                     }
                 }
@@ -123,8 +122,7 @@ namespace SF3Patcher.Views
 
             // Output order is general, bugfixes, QOL, then mods, each by priority, and reads
             // Enabled after the dialog so user changes take effect.
-            List<ListBoxModel> ret = generalList.Where(m => m.Enabled).Concat(bugfixesList.Where(m => m.Enabled)).Concat(QOLList.Where(m => m.Enabled)).Concat(modsList.Where(m => m.Enabled)).ToList();
-            return ret;
+            return generalList.Where(m => m.Enabled).Concat(bugfixesList.Where(m => m.Enabled)).Concat(QOLList.Where(m => m.Enabled)).Concat(modsList.Where(m => m.Enabled)).ToList();
         }
     }
 }

@@ -150,8 +150,7 @@ namespace SF3Patcher.Views
             set
             {
                 _text = value;
-                (double width1, double height1, ImageSource imageSource) a = (ResizeBox && BorderEnabled) ? MainPage.methods.DrawMessageBoxAsStream(_text, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null)) : (BorderEnabled ? (Width, Height, MainPage.methods.DrawMessageBoxAsStream(_text, (int)Width, (int)Height, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null))) : MainPage.methods.DrawTextAsStream(_text, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null)));
-                var (width, height, iSource) = (a.width1, a.height1, a.imageSource);
+                var (width, height, iSource) = (ResizeBox && BorderEnabled) ? MainPage.methods.DrawMessageBoxAsStream(_text, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null)) : (BorderEnabled ? (Width, Height, MainPage.methods.DrawMessageBoxAsStream(_text, (int)Width, (int)Height, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null))) : MainPage.methods.DrawTextAsStream(_text, TextScale, (Selected && !Error) ? Color.Yellow : (Error ? Color.Red : null)));
                 var textExists = !string.IsNullOrEmpty(_text);
                 if (EnableFading)
                 {
