@@ -146,20 +146,20 @@ namespace SF3Patcher
                 using (var src = new Bitmap((int)Width, (int)Height, (int)Width * 4,
                     System.Drawing.Imaging.PixelFormat.Format32bppRgb, ptr))
                 {
-                    var result2 = new Bitmap((int)BMPWidth, (int)BMPHeight);
-                    using (var graph = Graphics.FromImage(result2))
+                    var scaled = new Bitmap((int)BMPWidth, (int)BMPHeight);
+                    using (var graph = Graphics.FromImage(scaled))
                     {
                         // Nearest-neighbour with half-pixel offset keeps scaled pixels as sharp
                         // square blocks with no blur or edge shift.
                         graph.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                         graph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
-                        graph.DrawImage(src, 0, 0, result2.Width, result2.Height);
+                        graph.DrawImage(src, 0, 0, scaled.Width, scaled.Height);
                     }
 
                     // The handle is freed only after drawing into the copy, because src still
                     // points at the pinned memory until then.
                     handle.Free();
-                    return result2;
+                    return scaled;
                 }
             }
             catch
