@@ -287,22 +287,21 @@ namespace SF3Patcher.Views
         }
 
         /// <summary>
-        /// A click on Yes gives true only while Yes is the highlighted choice. A click on Yes while
-        /// No is highlighted gives false.
+        /// A click on Yes gives true, whichever choice is highlighted.
         /// </summary>
         public void YesClickGestureRecognizer_Clicked(object sender, EventArgs e)
         {
-            result = YesButton.IsPlaying;
+            result = true;
             StopAnimate(YesButton);
             StopAnimate(NoButton);
         }
 
         /// <summary>
-        /// Mirrors the Yes handler: false while No is highlighted.
+        /// Mirrors the Yes handler: a click on No gives false.
         /// </summary>
         public void NoClickGestureRecognizer_Clicked(object sender, EventArgs e)
         {
-            result = !NoButton.IsPlaying;
+            result = false;
             StopAnimate(YesButton);
             StopAnimate(NoButton);
         }

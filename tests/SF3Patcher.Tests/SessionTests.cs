@@ -8,7 +8,7 @@ namespace SF3Patcher.Tests
     [Collection("Views")]
     public class SessionTests
     {
-        const int Return = 6, Right = 25;
+        const int Right = 25;
         const string TryAgain = "Unable to find a game to patch.\nWould you like to try again?";
 
         [Fact]
@@ -24,17 +24,26 @@ namespace SF3Patcher.Tests
 
             host.WaitForText("Searching for games to patch.");
             host.WaitForText(TryAgain);
-            host.Press(app.OnKeyDown, app.OnKeyUp, Return);
+            var input = page.FindByName<InputBox>("InputBox");
+            var yes = input.FindByName<AnimatedGIF>("YesButton");
+            var no = input.FindByName<AnimatedGIF>("NoButton");
+            void Click(AnimatedGIF button)
+            {
+                var bounds = StandInPlatformServices.OnMainThread(() => input.AbsolutePoint(button));
+                StandInPlatformServices.OnMainThread(() => { app.OnMouseUp(host, (float)bounds.Center.X, (float)bounds.Center.Y); return true; });
+            }
+
+            // A click answers the button clicked, whichever is highlighted: Yes while No is
+            // highlighted asks again...
+            host.Press(app.OnKeyDown, app.OnKeyUp, Right);
+            host.WaitFor(() => no.IsPlaying && input.Opacity >= 0.9, "No highlighted");
+            Click(yes);
             host.WaitFor(() => host.Count(t => t == TryAgain) >= 2, "the question asked again");
             Assert.Equal(0, host.Count(t => t.StartsWith("If there are no more discs")));
 
-            // A click on No while No is highlighted answers No.
-            host.Press(app.OnKeyDown, app.OnKeyUp, Right);
-            var input = page.FindByName<InputBox>("InputBox");
-            var no = input.FindByName<AnimatedGIF>("NoButton");
-            host.WaitFor(() => no.IsPlaying && input.Opacity >= 0.9, "No highlighted");
-            var bounds = StandInPlatformServices.OnMainThread(() => input.AbsolutePoint(no));
-            StandInPlatformServices.OnMainThread(() => { app.OnMouseUp(host, (float)bounds.Center.X, (float)bounds.Center.Y); return true; });
+            // ...and No while Yes is highlighted says goodbye.
+            host.WaitFor(() => yes.IsPlaying && input.Opacity >= 0.9, "Yes highlighted");
+            Click(no);
             host.WaitFor(() => page.alive.IsCompleted, "the session's end");
             Assert.Equal(1, host.Count(t => t == "Goodbye"));
             // The hidden message box is shown before it fades in, not after.
